@@ -153,7 +153,7 @@ namespace CalroVex.ZenvoTor
                 });
             // This runs later on the dispatcher, not inside this call, so Current is read when the
             // work runs.
-            Dispatcher.BeginInvoke(doIt);
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, doIt);
         }
 
         /// <summary>
