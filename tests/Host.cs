@@ -44,6 +44,13 @@ namespace CalroVex.ZenvoTor.Tests
             new GartanorGasTypeRecord { TempMin = 10, TempMax = 900, PressureMin = 200000, PressureMax = 6000000, FlowMin = 30, FlowMax = 120, ChemicalBehavior = "Inert" },
         };
 
+        // The pan materials' top temperatures are set once, before any test runs.
+        static Host()
+        {
+            PanTypeLimitsNames.MaxLimits[PanKind.Platinum] = 1000;
+            PanTypeLimitsNames.MaxLimits[PanKind.Ceramic] = 1200;
+        }
+
         public Host(InstrumentModels model = InstrumentModels.Gartanor3000, bool runDispatcher = true)
         {
             _is3000 = model == InstrumentModels.Gartanor3000;
@@ -64,8 +71,6 @@ namespace CalroVex.ZenvoTor.Tests
             Instrument.Limits.MaxFlow = 300;
             Instrument.PanTypesList.Add(Platinum);
             Instrument.PanTypesList.Add(Ceramic);
-            PanTypeLimitsNames.MaxLimits[PanKind.Platinum] = 1000;
-            PanTypeLimitsNames.MaxLimits[PanKind.Ceramic] = 1200;
             Instrument.BlendingGdm.ChannelList.AddRange(new[] { new KeyValuePair<int, string>(1, "N2"), new KeyValuePair<int, string>(2, "He"), new KeyValuePair<int, string>(3, "CO2") });
             Instrument.BlendingGdm.PrimaryGas = 2;
             Instrument.BlendingGdm.SecondaryGas = 3;
