@@ -755,7 +755,7 @@ namespace CalroVex.ZenvoTor
             else
             {
                 updatedSegments = Procedure.Segments;
-                oldSegments = Procedure.Segments;
+                oldSegments = _procedureBackup.Segments;
             }
 
             // BeginEdit runs only when preserveUniqueTags is true. The instrument tags are then

@@ -219,7 +219,7 @@ namespace CalroVex.ZenvoTor
             else
             {
                 //Add --------------------------------------------------------
-                RunningSegmentCollection.Add(segClone);
+                Running.Procedure.Segments.Add(segClone);
 
                 //Adjust
                 Running.ReAdjustProcedureLimits();

@@ -125,6 +125,11 @@ namespace CalroVex.ZenvoTor.Tests
             Assert.Equal(5, running.Procedure.Segments.Count);
             Assert.Equal(1000.0, running.Procedure.MaxValue);
             Assert.Equal(1000.0, ((GasAffectedSegment)running.Procedure.Segments[4]).TempMax);
+
+            host.AddProcedure(MercuryProcedureType.TGA, new RampSegment(host.Units, host.Instrument));
+            running.TestType = MercuryProcedureType.TGA;
+            host.Service.AddSegment(new IsoThermalSegment(host.Units, host.Instrument), SegmentCollection.Running);
+            Assert.Equal(new[] { SegmentType.Ramp, SegmentType.IsoThermal }, Host.Types(running.Procedure.Segments));
         }
 
         [Fact]
