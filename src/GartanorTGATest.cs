@@ -113,7 +113,7 @@ namespace CalroVex.ZenvoTor
                 // 1200, still bounded by the pan limit. This applies regardless of user level. For
                 // example, with a user temperature of 1150 and a pan max of 1000, the limit is
                 // 1000.
-                if (Standard != null && ((MercuryTemperatureKCellStandard)((MercuryGartanorTemperatureStandard)Standard)).UserTemperature >= 1100.0f)
+                if (Standard != null && ((MercuryGartanorTemperatureStandard)Standard).UserTemperature >= 1100.0f)
                     return Math.Min(1200, PanTypeLimitsNames.GetMaxLimit(SelectedPanType.PanType));
                 else
                     return Math.Min(upperLimit, PanTypeLimitsNames.GetMaxLimit(SelectedPanType.PanType));
@@ -217,7 +217,7 @@ namespace CalroVex.ZenvoTor
                 loadedGartanorGasSettingsObj.InitialGas3Enabled.Enabled = setupSection.mGas3Enabled750;
                 loadedGartanorGasSettingsObj.InitialGas4Flow.DoubleValue = setupSection.mGas4Flow750;
                 loadedGartanorGasSettingsObj.InitialGas4Enabled.Enabled = setupSection.mGas4Enabled750;
-                ((IGartanorTGAProcedure)toUiProcedure).SkipWeightStabilization = setupSection.mWaitForWeightStabilization == 1 ? false : true;
+                ((IGartanorTGAProcedure)toUiProcedure).SkipWeightStabilization = setupSection.mWaitForWeightStabilization != 1;
             }
 
             // if we're loading into the template, update that
@@ -290,14 +290,12 @@ namespace CalroVex.ZenvoTor
 
             // The layout order is: prep segments, a prep-end marker, the main segments, then
             // Measure1. FromInstrumentImpl splits on these markers, so the order must not change.
-            GartanorTGAPrepEndSegment theEnd = new GartanorTGAPrepEndSegment();
-            returnVal.Add(theEnd);
+            returnVal.Add(new GartanorTGAPrepEndSegment());
 
             foreach (Segment segment in Procedure.Segments)
                 returnVal.Add(segment.InstrumentItemSegment);
 
-            var measureOne = new GartanorTGAMeasure1Segment();
-            returnVal.Add(measureOne);
+            returnVal.Add(new GartanorTGAMeasure1Segment());
 
             // If we're running a manual buoyancy procedure, there needs to be an extra MeasureOne to contain all the post-measurement
             // segments that come from the automated sample measurement template.
@@ -316,13 +314,11 @@ namespace CalroVex.ZenvoTor
                     returnVal.Add(clone);
                 }
 
-                GartanorTGAMeasure2Segment measure2 = new GartanorTGAMeasure2Segment();
-                returnVal.Add(measure2);
+                returnVal.Add(new GartanorTGAMeasure2Segment());
             }
             else
             {
-                GartanorTGAMeasure3Segment final = new GartanorTGAMeasure3Segment();
-                returnVal.Add(final);
+                returnVal.Add(new GartanorTGAMeasure3Segment());
             }
 
             foreach (KeyValuePair<int, string> signalName in Procedure.Signals)
@@ -361,7 +357,7 @@ namespace CalroVex.ZenvoTor
                 return;
             }
 
-            IMercuryInstrument instService = instrument != null ? instrument : InstrumentService;
+            IMercuryInstrument instService = instrument ?? InstrumentService;
 
             // Validation is turned off during the rebuild so that half-filled segment lists are
             // not validated. It is re-enabled only for editable tests.
