@@ -89,12 +89,12 @@ namespace CalroVex.ZenvoTor
                             // in the list.
                             segmentCollection.Add(segment.Clone() as ISegment);
                         }
-                        segmentCollection.Add(new Measure2Segment(UnitsService, InstrumentService)); ;
+                        segmentCollection.Add(new Measure2Segment(UnitsService, InstrumentService));
                     }
                     else
                     {
                         //Section 3 included
-                        segmentCollection.Add(new Measure3Segment(UnitsService, InstrumentService)); ;
+                        segmentCollection.Add(new Measure3Segment(UnitsService, InstrumentService));
                     }
 
                     return segmentCollection;
@@ -122,11 +122,11 @@ namespace CalroVex.ZenvoTor
                     SectionsUpdating();
 
                     //Segment1
-                    ISegment segment1 = (Current.Procedure as GartanorTGAProcedure).PrepSegments.Where(x => x.Type == MercuryCommonTestService.Enums.SegmentType.Goto).First(x => x.Type == MercuryCommonTestService.Enums.SegmentType.Goto);
+                    ISegment segment1 = (Current.Procedure as GartanorTGAProcedure).PrepSegments.First(x => x.Type == MercuryCommonTestService.Enums.SegmentType.Goto);
                     // First and Last pick the outermost Goto segments of the preparation. With a
                     // single Goto both are the same instance, so the rate limits stay as they are.
                     // With no Goto at all, First throws InvalidOperationException.
-                    ISegment segment2 = (Current.Procedure as GartanorTGAProcedure).PrepSegments.Where(x => x.Type == MercuryCommonTestService.Enums.SegmentType.Goto).Last(x => x.Type == MercuryCommonTestService.Enums.SegmentType.Goto);
+                    ISegment segment2 = (Current.Procedure as GartanorTGAProcedure).PrepSegments.Last(x => x.Type == MercuryCommonTestService.Enums.SegmentType.Goto);
                     if (segment1 != segment2)
                     {
                         //Update segment 2 -----
