@@ -349,9 +349,9 @@ namespace CalroVex.ZenvoTor
         {
             // The presence of this segment id marks a procedure built by ToInstrument for
             // buoyancy. Without it, the base parser is used.
-            var manualBuoyancyProcedure = instrumentProcedure.Any(x => x.Id == 196640u);
+            var buoyancyProcedure = instrumentProcedure.Any(x => x.Id == 196640u);
 
-            if (!manualBuoyancyProcedure)
+            if (!buoyancyProcedure)
             {
                 base.FromInstrumentImpl(instrumentProcedure, instrument);
                 return;
@@ -371,11 +371,11 @@ namespace CalroVex.ZenvoTor
 
             // Everything before the first marker goes to the prep list. If the marker is missing,
             // IndexOf returns -1 and no prep segments are read.
-            int endOfMeasureSpot = instrumentProcedure.IndexOf(instrumentProcedure.FirstOrDefault(
+            int prepEndIndex = instrumentProcedure.IndexOf(instrumentProcedure.FirstOrDefault(
                 x => x.Id == 196640u));
 
             int counter;
-            for (counter = 0; counter < endOfMeasureSpot; counter++)
+            for (counter = 0; counter < prepEndIndex; counter++)
                 AddInstrumentSegmentFromIndex(counter, instrumentProcedure, true);
 
             // The main segments lie between the first marker and the next marker id. The loop also
@@ -383,7 +383,7 @@ namespace CalroVex.ZenvoTor
             // main segments.
             int uutMeasureStart = instrumentProcedure.IndexOf(instrumentProcedure.FirstOrDefault(x => x.Id == 196641u));
 
-            for (counter = endOfMeasureSpot + 1; counter < uutMeasureStart; counter++)
+            for (counter = prepEndIndex + 1; counter < uutMeasureStart; counter++)
             {
                 if (instrumentProcedure[counter].Id == 196642u)
                     break;
@@ -410,7 +410,7 @@ namespace CalroVex.ZenvoTor
             LoadInstrumentProcedureSetupSectionIntoTest(instrumentProcedure, _procedure, instService);
         }
 
-        private void AddInstrumentSegmentFromIndex(int index, IMercuryProcedure instrumentProcedure, bool AddToPrepList)
+        private void AddInstrumentSegmentFromIndex(int index, IMercuryProcedure instrumentProcedure, bool addToPrepList)
         {
             IMercurySegment instrumentSegment = instrumentProcedure[index];
 
@@ -429,7 +429,7 @@ namespace CalroVex.ZenvoTor
                 // Assign the instrument segment to its instrument representation.
                 clone.InstrumentItemSegment = instrumentSegment as InstrumentItemSegment;
 
-                if (AddToPrepList)
+                if (addToPrepList)
                     ((GartanorTGAProcedure)_procedure).PrepSegments.Add(clone);
                 else
                     _procedure.Segments.Add(clone);
@@ -445,7 +445,7 @@ namespace CalroVex.ZenvoTor
         {
             // GUID updates are suspended while copying, so the copied procedure identity is not
             // regenerated part-way through.
-            bool SaveUpdateProcedureGuid = _updateProcedureGuid;
+            bool saveUpdateProcedureGuid = _updateProcedureGuid;
             _updateProcedureGuid = false;
             base.CopyFrom(o);
 
@@ -463,7 +463,7 @@ namespace CalroVex.ZenvoTor
                 TestTypeField(other.TestType);
             }
 
-            _updateProcedureGuid = SaveUpdateProcedureGuid;
+            _updateProcedureGuid = saveUpdateProcedureGuid;
         }
 
         public override object Clone()
