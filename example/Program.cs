@@ -1,5 +1,6 @@
 // The host's part: configures the stand-in instrument and application services, creates the
-// ZenvoTor test service and its current test, runs the dispatcher and drives a few jobs.
+// ZenvoTor test service and its current test, runs the dispatcher, switches to a buoyancy
+// template and adds segments.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -14,7 +14,7 @@ using Xunit;
 namespace CalroVex.ZenvoTor.Tests
 {
     /// <summary>
-    /// The test model's jobs, on the service's current test.
+    /// What the test model does, on the service's current test.
     /// </summary>
     public class GartanorTGATestTests
     {

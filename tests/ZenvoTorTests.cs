@@ -11,7 +11,7 @@ using Xunit;
 namespace CalroVex.ZenvoTor.Tests
 {
     /// <summary>
-    /// The test service's jobs, as the host reaches them.
+    /// What the test service does, as the host reaches it.
     /// </summary>
     public class ZenvoTorTests
     {
